@@ -402,6 +402,7 @@ private static void SetAdditionalRecoveryPermissions(string serverFQDN, string s
                                     Console.WriteLine("");
                                     Console.WriteLine("");
                                 }
+                                createUser = false;
                             }
                             else
                             {
