@@ -88,9 +88,12 @@ namespace PostgresDbSetupTool.Tests
 
         static void EnsureDatabase(string name)
         {
-            if (Scalar($"SELECT 1 FROM pg_database WHERE datname = '{name}'") == null)
+            using var conn = Connect();
+            using var exists = new NpgsqlCommand("SELECT 1 FROM pg_database WHERE datname = @name", conn);
+            exists.Parameters.AddWithValue("name", name);
+            if (exists.ExecuteScalar() == null)
             {
-                Scalar($"CREATE DATABASE {name}");
+                new NpgsqlCommand("CREATE DATABASE " + name, conn).ExecuteNonQuery();
             }
         }
 
