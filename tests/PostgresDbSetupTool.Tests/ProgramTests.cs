@@ -139,10 +139,11 @@ namespace PostgresDbSetupTool.Tests
 
             string output = Run(FourArgs, "y", "a,b", "admin", "admin-password", "n");
 
-            Assert.Contains("Set permissions for backup on database: a", output);
-            Assert.Contains("Set permissions for backup on database: b", output);
-            Assert.Equal(0L, Scalar("SELECT count(*) FROM pg_namespace WHERE NOT has_schema_privilege('azure_backup', oid, 'USAGE')", "a"));
-            Assert.Equal(0L, Scalar("SELECT count(*) FROM pg_namespace WHERE NOT has_schema_privilege('azure_backup', oid, 'USAGE')", "b"));
+            foreach (string database in new[] { "a", "b" })
+            {
+                Assert.Contains("Set permissions for backup on database: " + database, output);
+                Assert.Equal(0L, Scalar("SELECT count(*) FROM pg_namespace WHERE NOT has_schema_privilege('azure_backup', oid, 'USAGE')", database));
+            }
             Assert.Equal(true, Scalar("SELECT has_table_privilege('azure_backup', '\"odd\"\"name\".t', 'SELECT')"
                 + " AND has_sequence_privilege('azure_backup', '\"odd\"\"name\".t_id_seq', 'SELECT')", "b"));
             Assert.Equal(2L, Scalar("SELECT count(*) FROM pg_default_acl d JOIN pg_namespace n ON n.oid = d.defaclnamespace"
