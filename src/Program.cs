@@ -9,8 +9,8 @@ namespace PostgresDbSetupTool
   class Program
    {
        /// <summary>
-       /// This builds an unopened connection on port 5432 that prefers SSL. Callers open and
-       /// dispose it.
+       /// This builds an unopened connection on port 5432 that requires SSL and verifies the
+       /// server certificate and host name. Callers open and dispose it.
        /// </summary>
        private static NpgsqlConnection GetDatabaseConnection(string serverFQDN, string databaseName, string username, string authString)
             {
@@ -20,7 +20,7 @@ namespace PostgresDbSetupTool
                 npgsqlBuilder.Database = databaseName;
                 npgsqlBuilder.Username = username;
                 npgsqlBuilder.Password = authString;
-                npgsqlBuilder.SslMode = SslMode.Prefer;
+                npgsqlBuilder.SslMode = SslMode.VerifyFull;
                 // With pooling off, disposing each connection closes the physical session, so
                 // session settings do not carry over between using blocks.
                 npgsqlBuilder.Pooling = false;

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using Npgsql;
 using Xunit;
 
@@ -83,6 +84,16 @@ namespace PostgresDbSetupTool.Tests
                 using var create = new NpgsqlCommand("SELECT format('CREATE ROLE azure_backup LOGIN PASSWORD %L IN ROLE azure_ad_user', @password)", conn);
                 create.Parameters.AddWithValue("password", password);
                 new NpgsqlCommand((string)create.ExecuteScalar(), conn).ExecuteNonQuery();
+            }
+        }
+
+        // Reloads the server's settings and waits until new sessions see ssl as expected.
+        static void ReloadSsl(string expected)
+        {
+            Scalar("SELECT pg_reload_conf()");
+            while (!expected.Equals(Scalar("SHOW ssl")))
+            {
+                Thread.Sleep(50);
             }
         }
 
@@ -180,11 +191,27 @@ namespace PostgresDbSetupTool.Tests
         }
 
         [Fact]
-        public void WrongAdminPasswordPrintsTheExceptionAndStops()
+        public void WrongAdminPasswordOrNoSslPrintsTheExceptionAndStops()
         {
             ResetBackupRole();
 
             string output = Run("demo wrong-token msi aadadmin", "y");
+
+            Assert.Contains("Exception:", output);
+            Assert.DoesNotContain("Do you want to setup", output);
+            Assert.Null(Scalar("SELECT 1 FROM pg_roles WHERE rolname = 'azure_backup'"));
+
+            Scalar("ALTER SYSTEM SET ssl = off");
+            try
+            {
+                ReloadSsl("off");
+                output = Run(FourArgs, "y");
+            }
+            finally
+            {
+                Scalar("ALTER SYSTEM RESET ssl");
+                ReloadSsl("on");
+            }
 
             Assert.Contains("Exception:", output);
             Assert.DoesNotContain("Do you want to setup", output);
