@@ -195,17 +195,13 @@ namespace PostgresDbSetupTool.Tests
         {
             ResetBackupRole();
 
-            string output = Run("demo wrong-token msi aadadmin", "y");
-
-            Assert.Contains("Exception:", output);
-            Assert.DoesNotContain("Do you want to setup", output);
-            Assert.Null(Scalar("SELECT 1 FROM pg_roles WHERE rolname = 'azure_backup'"));
-
+            string wrongPassword = Run("demo wrong-token msi aadadmin", "y");
+            string noSsl;
             Scalar("ALTER SYSTEM SET ssl = off");
             try
             {
                 ReloadSsl("off");
-                output = Run(FourArgs, "y");
+                noSsl = Run(FourArgs, "y");
             }
             finally
             {
@@ -213,8 +209,11 @@ namespace PostgresDbSetupTool.Tests
                 ReloadSsl("on");
             }
 
-            Assert.Contains("Exception:", output);
-            Assert.DoesNotContain("Do you want to setup", output);
+            foreach (string output in new[] { wrongPassword, noSsl })
+            {
+                Assert.Contains("Exception:", output);
+                Assert.DoesNotContain("Do you want to setup", output);
+            }
             Assert.Null(Scalar("SELECT 1 FROM pg_roles WHERE rolname = 'azure_backup'"));
         }
     }
