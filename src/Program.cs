@@ -113,9 +113,9 @@ namespace PostgresDbSetupTool
 
                         // This lists every namespace in the database, system ones included, and
                         // each one receives the same grants.
-                        string fetchAllExtentsionsQuery = "select nspname from pg_catalog.pg_namespace;";
+                        string fetchAllSchemasQuery = "select nspname from pg_catalog.pg_namespace;";
 
-                        string grantSchemeBackupPrivilegesCommand = "GRANT USAGE ON SCHEMA \"{0}\" TO azure_backup;";
+                        string grantSchemaBackupPrivilegesCommand = "GRANT USAGE ON SCHEMA \"{0}\" TO azure_backup;";
                         string grantTableBackupPrivilegesCommand = "GRANT SELECT ON ALL TABLES IN SCHEMA \"{0}\" TO azure_backup;";
                         // ALTER DEFAULT PRIVILEGES without FOR ROLE covers only objects that the
                         // connected admin login creates later. Tables made by other roles are not
@@ -128,56 +128,56 @@ namespace PostgresDbSetupTool
                         // The schema names are collected fully before any grant runs, because the
                         // reader must be closed before another command can run on the same
                         // connection.
-                        List<string> schemeList = new List<string>();
-                        using (NpgsqlCommand checkCmd = new NpgsqlCommand(fetchAllExtentsionsQuery, conn))
+                        List<string> schemaList = new List<string>();
+                        using (NpgsqlCommand fetchSchemasCmd = new NpgsqlCommand(fetchAllSchemasQuery, conn))
                         {
-                            checkCmd.CommandTimeout = 300;
-                            using (DbDataReader dr = checkCmd.ExecuteReader())
+                            fetchSchemasCmd.CommandTimeout = 300;
+                            using (DbDataReader dr = fetchSchemasCmd.ExecuteReader())
                             {
                                 while (dr.Read())
                                 {
-                                    string scheme = dr[0].ToString();
-                                    schemeList.Add(scheme);
+                                    string schema = dr[0].ToString();
+                                    schemaList.Add(schema);
                                 }
                             }
                         }
 
-                        foreach (string scheme in schemeList)
+                        foreach (string schema in schemaList)
                         {
                             // Doubling embedded double quotes keeps the schema name a single
                             // quoted identifier. For example, a"b becomes a""b and is sent as
                             // "a""b".
-                            string quotedScheme = scheme.Replace("\"", "\"\"");
+                            string quotedSchema = schema.Replace("\"", "\"\"");
 
-                            string buildBackupColumntCommand = string.Format(grantSchemeBackupPrivilegesCommand, quotedScheme);
-                            using (NpgsqlCommand grantSchemeCmd = new NpgsqlCommand(buildBackupColumntCommand, conn))
+                            string buildBackupSchemaCommand = string.Format(grantSchemaBackupPrivilegesCommand, quotedSchema);
+                            using (NpgsqlCommand grantSchemaCmd = new NpgsqlCommand(buildBackupSchemaCommand, conn))
                             {
-                                grantSchemeCmd.CommandTimeout = 500;
-                                grantSchemeCmd.ExecuteNonQuery();
+                                grantSchemaCmd.CommandTimeout = 500;
+                                grantSchemaCmd.ExecuteNonQuery();
                             }
 
-                            string buildBackupTableCommand = string.Format(grantTableBackupPrivilegesCommand, quotedScheme);
+                            string buildBackupTableCommand = string.Format(grantTableBackupPrivilegesCommand, quotedSchema);
                             using (NpgsqlCommand grantTableBackupCmd = new NpgsqlCommand(buildBackupTableCommand, conn))
                             {
                                 grantTableBackupCmd.CommandTimeout = 500;
                                 grantTableBackupCmd.ExecuteNonQuery();
                             }
 
-                            string buildBackupTableDefaultCommand = string.Format(grantTableBackupPrivilegesDefaultCommand, quotedScheme);
+                            string buildBackupTableDefaultCommand = string.Format(grantTableBackupPrivilegesDefaultCommand, quotedSchema);
                             using (NpgsqlCommand buildBackupTableDefaultCmd = new NpgsqlCommand(buildBackupTableDefaultCommand, conn))
                             {
                                 buildBackupTableDefaultCmd.CommandTimeout = 500;
                                 buildBackupTableDefaultCmd.ExecuteNonQuery();
                             }
 
-                            string buildBackupSequenceCommand = string.Format(grantSequenceBackupPrivilegesCommand, quotedScheme);
+                            string buildBackupSequenceCommand = string.Format(grantSequenceBackupPrivilegesCommand, quotedSchema);
                             using (NpgsqlCommand buildBackupSequenceCmd = new NpgsqlCommand(buildBackupSequenceCommand, conn))
                             {
                                 buildBackupSequenceCmd.CommandTimeout = 500;
                                 buildBackupSequenceCmd.ExecuteNonQuery();
                             }
 
-                            string buildBackupSequenceDefaultCommand = string.Format(grantSequenceBackupPrivilegesDefaultCommand, quotedScheme);
+                            string buildBackupSequenceDefaultCommand = string.Format(grantSequenceBackupPrivilegesDefaultCommand, quotedSchema);
                             using (NpgsqlCommand buildBackupSequenceDefaultCmd = new NpgsqlCommand(buildBackupSequenceDefaultCommand, conn))
                             {
                                 buildBackupSequenceDefaultCmd.CommandTimeout = 500;
