@@ -241,10 +241,10 @@ namespace PostgresDbSetupTool
 
                     string addBackupUserDbAccess = "ALTER USER azure_backup CREATEDB;"; 
     
-                    using (NpgsqlCommand checkCmd = new NpgsqlCommand(addBackupUserDbAccess, conn))
+                    using (NpgsqlCommand alterUserCmd = new NpgsqlCommand(addBackupUserDbAccess, conn))
                     {
-                        checkCmd.CommandTimeout = 500;
-                        checkCmd.ExecuteNonQuery();
+                        alterUserCmd.CommandTimeout = 500;
+                        alterUserCmd.ExecuteNonQuery();
                     }
 
                     // This grant is left in place after the tool exits and is only reported here.
@@ -320,10 +320,10 @@ private static void SetAdditionalRecoveryPermissions(string serverFQDN, string s
                     conn.Open();
                     string grantAdminPrivilegeCommand = "grant azure_pg_admin to azure_backup;"; 
     
-                    using (NpgsqlCommand checkCmd = new NpgsqlCommand(grantAdminPrivilegeCommand, conn))
+                    using (NpgsqlCommand grantAdminCmd = new NpgsqlCommand(grantAdminPrivilegeCommand, conn))
                     {
-                        checkCmd.CommandTimeout = 500;
-                        checkCmd.ExecuteNonQuery();
+                        grantAdminCmd.CommandTimeout = 500;
+                        grantAdminCmd.ExecuteNonQuery();
                         Console.WriteLine("Granted azure_pg_admin to azure_backup please revoke these permissions once restore is done.");
                     }
                 }
@@ -393,11 +393,11 @@ private static void SetAdditionalRecoveryPermissions(string serverFQDN, string s
 
                                 // This uses the same quote doubling as the create path, because
                                 // the value again lands inside a password literal.
-                                string RemapUserCommand = string.Format(alterUserCommand, managedServiceIdentity.Replace("'", "''"));
-                                using (NpgsqlCommand createUserCmd = new NpgsqlCommand(RemapUserCommand, conn))
+                                string buildRemapUserCommand = string.Format(alterUserCommand, managedServiceIdentity.Replace("'", "''"));
+                                using (NpgsqlCommand remapUserCmd = new NpgsqlCommand(buildRemapUserCommand, conn))
                                 {
-                                    createUserCmd.CommandTimeout = 300;
-                                    createUserCmd.ExecuteNonQuery();
+                                    remapUserCmd.CommandTimeout = 300;
+                                    remapUserCmd.ExecuteNonQuery();
                                     Console.WriteLine("Remapped user azure_backup on " + serverFQDN + " mapped to the supplied MSI.");
                                     Console.WriteLine("");
                                     Console.WriteLine("");
@@ -424,8 +424,8 @@ private static void SetAdditionalRecoveryPermissions(string serverFQDN, string s
 
                             // Single quotes in the identity value are doubled because it is placed
                             // inside a SQL string literal. For example, o'k becomes 'o''k'.
-                            string CreateUserCommand = string.Format(createUserCommand, managedServiceIdentity.Replace("'", "''"));
-                            using (NpgsqlCommand createUserCmd = new NpgsqlCommand(CreateUserCommand, conn))
+                            string buildCreateUserCommand = string.Format(createUserCommand, managedServiceIdentity.Replace("'", "''"));
+                            using (NpgsqlCommand createUserCmd = new NpgsqlCommand(buildCreateUserCommand, conn))
                             {
                                 createUserCmd.CommandTimeout = 300;
                                 createUserCmd.ExecuteNonQuery();
@@ -436,11 +436,11 @@ private static void SetAdditionalRecoveryPermissions(string serverFQDN, string s
                         }
                     }
 
-                    Tuple<string, string> dBbackupCredentials = SetBackupPermissionsForDbs(serverFQDN, server);
+                    Tuple<string, string> dbBackupCredentials = SetBackupPermissionsForDbs(serverFQDN, server);
                     // The AD admin name and password are passed as the recovery login, so the
                     // recovery step does not prompt for AAD credentials again in this mode.
                     SetRecoveryPermissionsForDbs(serverFQDN, server, adUsername, adminPassword,
-                        dBbackupCredentials);
+                        dbBackupCredentials);
 
                     return;
                 }
