@@ -26,9 +26,7 @@ namespace PostgresDbSetupTool
                 npgsqlBuilder.Pooling = false;
                 npgsqlBuilder.ApplicationName = "AzureBackupSetupTool";
 
-                string npgsqlConnectionString = npgsqlBuilder.ConnectionString;
-                var conn = new NpgsqlConnection(npgsqlConnectionString);
-                return conn;
+                return new NpgsqlConnection(npgsqlBuilder.ConnectionString);
 
             }
         
@@ -94,8 +92,6 @@ namespace PostgresDbSetupTool
                             break;
                         }
                     }
-
-                    continue;
                 }
 
                 // Names are split on commas and not trimmed. For example, "a, b" yields "a" and "
@@ -192,8 +188,7 @@ namespace PostgresDbSetupTool
                 // The admin credentials are handed back so the azure_pg_admin step can reuse them
                 // without prompting. A declined backup step returns null, which makes that step
                 // ask for them.
-                Tuple<string, string> adminCredentials = new Tuple<string, string>(adminUsername, authString);
-                return adminCredentials;
+                return new Tuple<string, string>(adminUsername, authString);
         }
 
 
@@ -229,7 +224,6 @@ namespace PostgresDbSetupTool
                 // characters.
                 Console.SetIn(new StreamReader(Console.OpenStandardInput(8192), Console.InputEncoding, false, 8192));
                 token = Console.ReadLine();            
-                adUsername = username + "@" + server;
             }
 
             // CREATEDB is a role attribute that applies across the whole server, so connecting to
@@ -304,8 +298,6 @@ private static void SetAdditionalRecoveryPermissions(string serverFQDN, string s
                                 break;
                             }
                         }
-
-                        continue;
                     }
                 }
                 else
